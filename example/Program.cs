@@ -62,6 +62,7 @@ PhotonNetwork.SetMasterClient(host);
 spawner.ReconnectingPlayerSpawn((Segment)1, new ReconnectData { position = plane.transform.position, mapSegment = (Segment)0 }, true);
 Engine.RunUntil(() => !Character.localCharacter.data.dead, 30f);
 Report("After rejoining", Character.localCharacter, "the saved position", saved);
+return written && !Character.localCharacter.data.dead && Vector3.Distance(Character.localCharacter.Center, saved) < 1.5f ? 0 : 1;
 
 static void Report(string moment, Character player, string what, Vector3 where)
     => Console.WriteLine($"{moment}: {(player.data.dead ? "dead" : "alive")} at {player.Center}, "
