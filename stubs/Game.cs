@@ -83,7 +83,6 @@ public class Character : MonoBehaviour
     public static Character Spawn(Player owner, Vector3 position, bool isLocal)
     {
         var go = new GameObject("Character " + owner.NickName);
-        go.transform.position = position;
         go.AddComponent<PhotonView>().Owner = owner;
         var character = go.AddComponent<Character>();
         go.AddComponent<CharacterClimbing>();
@@ -134,7 +133,6 @@ public class Character : MonoBehaviour
         Vector3 delta = position - Center;
         foreach (var part in refs.ragdoll.partList)
             part.Rig.position += delta;
-        transform.position = position;
     }
 
     void StartPassedOutOnTheBeach()

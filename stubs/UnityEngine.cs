@@ -216,7 +216,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = Engine.FrameStep;
+        public static float fixedDeltaTime => Engine.FrameStep;
     }
 
     // The stand-in's own frame loop: nothing runs until the host calls Frame or Run.
