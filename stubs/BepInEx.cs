@@ -75,12 +75,14 @@ namespace BepInEx.Configuration
     {
         readonly string fileName;
         readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
+        Dictionary<(string, string), string> values;
 
         // The loader makes the settings folder when it starts.
         public ConfigFile(string fileName)
         {
             this.fileName = fileName;
             Directory.CreateDirectory(Paths.ConfigPath);
+            values = ReadFile();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -89,13 +91,13 @@ namespace BepInEx.Configuration
                 return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T>(defaultValue);
             entries[(section, key)] = entry;
-            entry.Read(ReadFile().GetValueOrDefault((section, key)));
+            entry.Read(values.GetValueOrDefault((section, key)));
             return entry;
         }
 
         public void Reload()
         {
-            var values = ReadFile();
+            values = ReadFile();
             foreach (var (id, entry) in entries)
                 entry.Read(values.GetValueOrDefault(id));
         }
