@@ -155,8 +155,8 @@ public class Plugin : BaseUnityPlugin
             return; // don't save while a return decision is pending
 
         saveTimer += Time.unscaledDeltaTime;
-        // The interval never goes below 2 seconds. Example: a setting of 0.5 still saves every 2
-        // s.
+        // The interval never goes below 2 seconds. Example: a setting of 0.5 still saves every
+        // 2 s.
         if (saveTimer < Mathf.Max(2f, ReturnSaveIntervalSeconds.Value))
             return;
         saveTimer = 0f;
@@ -312,7 +312,7 @@ public class Plugin : BaseUnityPlugin
         Segment now = MapHandler.CurrentSegmentNumber;
         if ((int)now != d.Segment)
         {
-            problem = $"the group has left that segment ({(Segment)(byte)d.Segment} -> {now})";
+            problem = $"the group has left that segment ({(Segment)d.Segment} -> {now})";
             return false;
         }
 
