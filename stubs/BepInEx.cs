@@ -87,8 +87,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (entries.TryGetValue((section, key), out var bound))
-                return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T>(defaultValue);
             entries[(section, key)] = entry;
             entry.Read(values.GetValueOrDefault((section, key)));

@@ -20,6 +20,7 @@ static class World
     public static MapHandler Map;
     public static CharacterSpawner Spawner;
     static int actors = 1;
+    static string settingsFolder;
 
     static World()
     {
@@ -41,8 +42,8 @@ static class World
     {
         UseSettings(options);
         Plugin.Config.Reload();
-        // Long enough for the previous scene's routines and reconnect arming to run out.
         PhotonNetwork.LeaveRoom();
+        // Long enough for the previous scene's routines and reconnect arming to run out.
         Engine.Run(31f);
         SceneManager.LoadScene("Level_1");
         Physics.AddBox(new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
@@ -54,9 +55,12 @@ static class World
         PhotonNetwork.JoinRoom("Room " + Guid.NewGuid());
     }
 
+    // The previous test's folder goes, so runs leave no folders behind but the last one.
     static void UseSettings(string options)
     {
-        Paths.ConfigPath = Directory.CreateTempSubdirectory("latejoin").FullName;
+        if (settingsFolder != null)
+            Directory.Delete(settingsFolder, true);
+        Paths.ConfigPath = settingsFolder = Directory.CreateTempSubdirectory("latejoin").FullName;
         File.WriteAllText(Path.Combine(Paths.ConfigPath, PluginInfo.PLUGIN_GUID + ".cfg"), options);
     }
 
